@@ -82,7 +82,7 @@ namespace Welsatix.StructuredContent.Visualizer.Components
             }
             catch (Exception ex)
             {
-                Exceptions.LogException(ex);
+                DotNetNuke.Services.Exceptions.Exceptions.LogException(ex);
                 return "Failed: " + ex.Message;
             }
         }

@@ -77,7 +77,7 @@ namespace Welsatix.StructuredContent.Visualizer.Components
         {
             var version = this._versionManager.GetLatestVersion(moduleId);
             var settings = this._versionManager.GetVersionSettings(moduleId, version, null);
-            return settings != null && (settings.VisualizerType == Library.Components.VisualizerInstances.Dto.VisualizerType.Detail || settings.VisualizerType == Library.Components.VisualizerInstances.Dto.VisualizerType.Single);
+            return settings != null && (settings.VisualizerType == Library.Components.VisualizerInstances.Dto.VisualizerType.Detail || settings.VisualizerType == Library.Components.VisualizerInstances.Dto.VisualizerType.ListAndDetailsPage);
         }
     }
 }

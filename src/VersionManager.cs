@@ -13,6 +13,7 @@ using Welsatix.StructuredContent.Visualizer.Components.Entities;
 using Welsatix.StructuredContent.Visualizer.Components.Remote;
 using Welsatix.StructuredContent.Visualizer.Components.Repositories;
 using Welsatix.StructuredContent.Visualizer.Components.Repositories.Dto;
+using Settings = Welsatix.StructuredContent.Visualizer.Components.Repositories.Dto.Settings;
 
 using DataCacheType = DotNetNuke.Common.Utilities.DataCache;
 

@@ -186,7 +186,7 @@ namespace Welsatix.StructuredContent.Visualizer.Components
         {
             var moduleId = moduleInfo.ModuleID;
             // The cache is read before settings are checked. A cached detail is therefore returned
-            // even when settings is null or the type is neither List nor Detail.
+            // even when settings is null or the type is neither ListAndDetailsPage nor Detail.
             var cacheKey = new CacheKey(moduleId, version) {Slug = slug};
 
             var renderResultCached = _renderResultCacheService.GetRenderResult(cacheKey);
@@ -201,7 +201,7 @@ namespace Welsatix.StructuredContent.Visualizer.Components
                 return null;
             }
 
-            if (settings.VisualizerType != VisualizerType.List && settings.VisualizerType != VisualizerType.Detail)
+            if (settings.VisualizerType != VisualizerType.ListAndDetailsPage && settings.VisualizerType != VisualizerType.Detail)
             {
                 return null;
             }
@@ -391,7 +391,7 @@ namespace Welsatix.StructuredContent.Visualizer.Components
         }
 
         /// <summary>
-        /// Only List and Detail modules propagate changes. When a new version was created, every
+        /// Only ListAndDetailsPage and Detail modules propagate changes. When a new version was created, every
         /// module referencing the old instance as ReferencedVisualizerInstance gets a new version
         /// pointing at the new instance. When the same version was updated, an Updated notification
         /// is sent instead.
@@ -403,7 +403,7 @@ namespace Welsatix.StructuredContent.Visualizer.Components
             switch (oldVersionSettings.VisualizerType)
             {
                 case VisualizerType.Detail:
-                case VisualizerType.List:
+                case VisualizerType.ListAndDetailsPage:
                 {
                     if (oldVersion != newVersion)
                     {

@@ -74,10 +74,10 @@ namespace Welsatix.StructuredContent.Visualizer.Components
                     case VisualizerType.Basic:
                         searchDocuments.AddRange(IndexBasic(moduleInfo, publishedVersion, settings));
                         break;
-                    case VisualizerType.ListPage:
+                    case VisualizerType.List:
                         searchDocuments.AddRange(IndexListFirstPage(moduleInfo, publishedVersion, settings));
                         break;
-                    case VisualizerType.DetailsPage:
+                    case VisualizerType.Detail:
                         searchDocuments.AddRange(IndexAllDetails(moduleInfo, beginDateUtc, publishedVersion, settings));
                         break;
                     // The list page and every detail page are indexed; the list document keys on
@@ -91,7 +91,7 @@ namespace Welsatix.StructuredContent.Visualizer.Components
             }
             catch (Exception ex)
             {
-                Exceptions.LogException(ex);
+                DotNetNuke.Services.Exceptions.Exceptions.LogException(ex);
             }
 
             return searchDocuments;
@@ -289,14 +289,14 @@ namespace Welsatix.StructuredContent.Visualizer.Components
                         DeleteSearchDocument(relationship.ModuleId, portalId);
                     }
                     break;
-                case VisualizerType.ListPage:
+                case VisualizerType.List:
                     if (type == ItemTypes.ContentItem || type == default(ItemTypes) || type == ItemTypes.Visualizer)
                     {
                         ModuleController.SynchronizeModule(relationship.ModuleId);
                         DeleteSearchDocument(relationship.ModuleId, portalId);
                     }
                     break;
-                case VisualizerType.DetailsPage:
+                case VisualizerType.Detail:
                     // A changed item removes only its own detail document; its new text arrives
                     // through the date-based batch.
                     if (type == ItemTypes.ContentItem)

@@ -108,7 +108,7 @@ namespace Welsatix.StructuredContent.Visualizer.Components.AdvancedQuery
             }
             catch (System.Exception ex)
             {
-                Exceptions.LogException(ex);
+                DotNetNuke.Services.Exceptions.Exceptions.LogException(ex);
                 return null;
             }
         }

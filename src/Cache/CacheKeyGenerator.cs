@@ -97,7 +97,7 @@ namespace Welsatix.StructuredContent.Visualizer.Components.Cache
             }
 
             // this key is only for referenced visualizer instances
-            if (key.Type == VisualizerType.ReferencedVisualizerInstance)
+            if (key.Type == VisualizerType.ContentReferenced)
             {
                 return string.Format(RenderResultRelatedContentKey, key.ModuleId, key.Version, key.Slug);
             }

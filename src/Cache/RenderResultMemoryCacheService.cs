@@ -3,6 +3,7 @@ using DotNetNuke.Common.Utilities;
 using DotNetNuke.Framework;
 using Welsatix.StructuredContent.Visualizer.Components.Entities;
 using Welsatix.StructuredContent.Visualizer.Components.Cache.Dto;
+using Welsatix.StructuredContent.Visualizer.Components.Common;
 
 namespace Welsatix.StructuredContent.Visualizer.Components.Cache
 {

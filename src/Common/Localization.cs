@@ -1,5 +1,4 @@
 using DotNetNuke.ComponentModel;
-using DotNetNuke.Entities.Content;
 using DotNetNuke.Entities.Modules;
 using DotNetNuke.Entities.Tabs;
 using DotNetNuke.Framework;

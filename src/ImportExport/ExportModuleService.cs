@@ -15,11 +15,13 @@ using Welsatix.StructuredContent.Library.Components.ImportExport.Remote;
 using Welsatix.StructuredContent.Library.Components.ImportExport.Remote.Dto;
 using Welsatix.StructuredContent.Library.Components.OptIn;
 using Welsatix.StructuredContent.Library.Components.VisualizerInstances;
+using Welsatix.StructuredContent.Library.Components.VisualizerInstances.Dto;
 using Welsatix.StructuredContent.Library.Components.Visualizers;
 using Welsatix.StructuredContent.Visualizer.Components.Entities;
 using Welsatix.StructuredContent.Visualizer.Components.ImportExport.Dto;
 using Welsatix.StructuredContent.Visualizer.Components.Repositories;
 using Welsatix.StructuredContent.Visualizer.Components.Repositories.Dto;
+using Settings = Welsatix.StructuredContent.Visualizer.Components.Repositories.Dto.Settings;
 
 namespace Welsatix.StructuredContent.Visualizer.Components.ImportExport
 {
@@ -101,7 +103,7 @@ namespace Welsatix.StructuredContent.Visualizer.Components.ImportExport
             {
                 // Any failure while building the export, including the polling loop and lookups,
                 // is logged and yields an empty string, the same result as the opt-in case.
-                Exceptions.LogException(ex);
+                DotNetNuke.Services.Exceptions.Exceptions.LogException(ex);
             }
 
             return "";

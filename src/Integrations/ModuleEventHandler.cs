@@ -1,7 +1,6 @@
 using System;
 using System.ComponentModel.Composition;
 using DotNetNuke.Common.Utilities;
-using DotNetNuke.Entities.Content;
 using DotNetNuke.Entities.Modules;
 using DotNetNuke.Entities.Modules.Actions;
 using DotNetNuke.Entities.Portals;
@@ -72,7 +71,7 @@ namespace Welsatix.StructuredContent.Visualizer.Components.Integrations
             }
             catch (Exception e)
             {
-                Exceptions.LogException(e);
+                DotNetNuke.Services.Exceptions.Exceptions.LogException(e);
             }
         }
 

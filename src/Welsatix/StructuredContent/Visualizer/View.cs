@@ -14,6 +14,7 @@ using Welsatix.StructuredContent.Visualizer.Components.Exceptions;
 using Welsatix.StructuredContent.Visualizer.Components.Helpers;
 using Welsatix.StructuredContent.Visualizer.Components.RenderProcessing;
 using Welsatix.StructuredContent.Visualizer.Components.Repositories.Dto;
+using Settings = Welsatix.StructuredContent.Visualizer.Components.Repositories.Dto.Settings;
 using System.Web.UI.HtmlControls;
 using System.IO;
 using DotNetNuke.Common;
@@ -106,10 +107,10 @@ namespace Welsatix.StructuredContent.Visualizer
                 // it null, which OnLoad turns into empty HTML.
                 switch (_settings.VisualizerType)
                 {
-                    case VisualizerType.ContentList:
+                    case VisualizerType.Basic:
                         _renderResult = _visualizerManager.Render(ModuleConfiguration, version, _settings, language, currentPageUrl);
                         break;
-                    case VisualizerType.DetailsOrList:
+                    case VisualizerType.ListAndDetailsPage:
                         {
                             var tagsFilter = GetTagsFiltering(_settings);
                             var oDataFilter = GetODataFiltering(_settings);
@@ -133,14 +134,14 @@ namespace Welsatix.StructuredContent.Visualizer
                             var tagsFilter = GetTagsFiltering(_settings);
                             var oDataFilter = GetODataFiltering(_settings);
 
-                            // Unlike DetailsOrList, this passes a details URL, so list items link
+                            // Unlike ListAndDetailsPage, this passes a details URL, so list items link
                             // to the details page configured in the settings.
                             _renderResult = _visualizerManager.RenderList(ModuleConfiguration, version, _settings, language, GetPageFromParams(), currentPageUrl, detailsUrl, tagsFilter, oDataFilter, false, false);
 
                             RegisterAjaxListJs();
                             break;
                         }
-                    case VisualizerType.ContentDetails:
+                    case VisualizerType.Detail:
                         // Details need a slug to render. Without one, editors get a warning and
                         // visitors get an empty module.
                         if (isDetailPageCall)
@@ -160,7 +161,7 @@ namespace Welsatix.StructuredContent.Visualizer
                             return;
                         }
                         break;
-                    case VisualizerType.RelatedContentList:
+                    case VisualizerType.ContentReferenced:
                         if (isDetailPageCall)
                         {
                             _renderResult = _visualizerManager.RenderRelatedContent(ModuleConfiguration, version, _settings, language, paramContentItemSlug, currentPageUrl);
@@ -168,7 +169,7 @@ namespace Welsatix.StructuredContent.Visualizer
                         else
                         {
                             // The warning is suppressed in print mode and pop-ups, while the
-                            // ContentDetails branch above shows it there too.
+                            // Detail branch above shows it there too.
                             if (Globals.IsEditMode() && !IsSpecialPageMode)
                             {
                                 Skin.AddModuleMessage(
@@ -389,8 +390,8 @@ namespace Welsatix.StructuredContent.Visualizer
                 // Manage content needs an instance id, which is set only in edit mode. It is not
                 // offered for related or detail visualizers, which render a single item's context.
                 if (permissions.ManageContent && _visualizerInstanceId != null
-                    && _settings.VisualizerType != VisualizerType.RelatedContentList
-                    && _settings.VisualizerType != VisualizerType.ContentDetails)
+                    && _settings.VisualizerType != VisualizerType.ContentReferenced
+                    && _settings.VisualizerType != VisualizerType.Detail)
                 {
                     // When _visualizerInstanceId is non-null, _settings is non-null too, because
                     // both are set in the same edit-mode block.

@@ -47,6 +47,12 @@ namespace Welsatix.StructuredContent.Visualizer.Services
             return Request.CreateResponse(HttpStatusCode.OK, files);
         }
 
+        [HttpPost]
+        public Task<HttpResponseMessage> Upload()
+        {
+            return UploadFile(_fileUploadService.UploadFile);
+        }
+
         /// <summary>
         /// Only multipart bodies are accepted. Anything else gets 415 before any reading starts.
         /// </summary>

@@ -13,7 +13,6 @@ namespace Welsatix.StructuredContent.Visualizer.Services
     using Visualizer.Components.Repositories;
     using DotNetNuke.Common;
     using DotNetNuke.Common.Utilities;
-    using DotNetNuke.Entities.Content.Workflow.Repositories;
     using DotNetNuke.Entities.Host;
     using DotNetNuke.Entities.Portals;
     using DotNetNuke.Entities.Tabs;
