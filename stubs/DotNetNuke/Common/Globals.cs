@@ -95,12 +95,14 @@ namespace DotNetNuke.Common
         /// <summary>Maps a site path (~/ or /) to a file: through the hosting environment when hosted, else under the program's folder.</summary>
         internal static string MapPath(string virtualPath)
         {
-            if (HostingEnvironment.IsHosted)
+            // Mono maps through the current request, so off the request thread the site's root is used.
+            var mapped = HostingEnvironment.IsHosted ? HostingEnvironment.MapPath(virtualPath) : null;
+            if (mapped != null)
             {
-                return HostingEnvironment.MapPath(virtualPath);
+                return mapped;
             }
 
-            return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, virtualPath.TrimStart('~', '/').Replace('/', Path.DirectorySeparatorChar));
+            return Path.Combine(HostingEnvironment.IsHosted ? HttpRuntime.AppDomainAppPath : AppDomain.CurrentDomain.BaseDirectory, virtualPath.TrimStart('~', '/').Replace('/', Path.DirectorySeparatorChar));
         }
 
         private static string BaseUrl(PortalSettings settings)
