@@ -33,6 +33,11 @@ namespace Host
         /// <summary>Sets the request's PortalSettings; a path /{page}/{…} goes through the URL providers to Default.aspx?TabId=N.</summary>
         protected void Application_BeginRequest(object sender, EventArgs e)
         {
+            if (SynchronizationContext.Current == null || SynchronizationContext.Current is RequestSynchronizationContext)
+            {
+                SynchronizationContext.SetSynchronizationContext(new RequestSynchronizationContext(Context));
+            }
+
             var request = Request;
             var segments = request.Path.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
             var aliases = PortalAliasController.Instance;
@@ -91,6 +96,31 @@ namespace Host
             query = query ?? string.Concat(parameters.Select((p, i) => (i % 2 == 0 ? "&" : "=") + p));
             var extra = request.Url.Query.TrimStart('?');
             Context.RewritePath("~/Default.aspx?TabId=" + tabId + query + (extra.Length > 0 ? "&" + extra : ""));
+        }
+    }
+
+    /// <summary>Mono gives request threads no synchronization context; the host's runs Send with the request's HttpContext.</summary>
+    internal class RequestSynchronizationContext : SynchronizationContext
+    {
+        private readonly HttpContext _context;
+
+        public RequestSynchronizationContext(HttpContext context)
+        {
+            _context = context;
+        }
+
+        public override void Send(SendOrPostCallback d, object state)
+        {
+            var previous = HttpContext.Current;
+            HttpContext.Current = _context;
+            try
+            {
+                d(state);
+            }
+            finally
+            {
+                HttpContext.Current = previous;
+            }
         }
     }
 }
