@@ -164,7 +164,7 @@ BEGIN
     DELETE FROM StructuredContent_Visualizers_Versions WHERE ModuleId = pModuleId;
 END$$
 
--- Render results (the permanent render cache)
+-- Render results (the permanent render cache); lists are invalidated with the related-content lists, as in memory
 CREATE OR REPLACE PROCEDURE StructuredContent_Visualizers_RenderResult_GetRenderResultByKey(IN pKey VARCHAR(700))
 BEGIN
     SELECT Valid, RenderResult FROM StructuredContent_Visualizers_RenderResults WHERE CacheKey = pKey;
@@ -225,7 +225,8 @@ CREATE OR REPLACE PROCEDURE StructuredContent_Visualizers_RenderResult_Invalidat
 BEGIN
     UPDATE StructuredContent_Visualizers_RenderResults SET Valid = 0
     WHERE ModuleId = pModuleId AND Version = pVersion
-      AND CacheKey LIKE CONCAT('DNN\_Visualizer\_RenderResult\_', pModuleId, '\_', pVersion, '\_List%');
+      AND (CacheKey LIKE CONCAT('DNN\_Visualizer\_RenderResult\_', pModuleId, '\_', pVersion, '\_List%')
+        OR CacheKey LIKE CONCAT('DNN\_Visualizer\_RenderResult\_', pModuleId, '\_', pVersion, '\_RelatedContent%'));
 END$$
 
 -- Upgrade 02.05.00: a stored key in the old form lacks the dot that ends its page number or slug
