@@ -15,11 +15,7 @@ newer=$(find src stubs/DotNetNuke stubs/StructuredContent stubs/ContentService s
     -not -path '*/bin/*' -not -path '*/obj/*' 2>/dev/null | head -1 || true)
 if [ ! -f "$site/bin/Host.dll" ] || [ ! -f "$service_dll" ] || [ -n "$newer" ]; then
     echo "building..."
-    { dotnet build Visualizer.sln
-      # projects the solution does not hold yet
-      for p in stubs/Host/Host.csproj stubs/ContentService/ContentService.csproj; do
-          grep -q "$(basename "$p")" Visualizer.sln || dotnet build "$p"
-      done; } >"$run/build.log" 2>&1 || { tail -30 "$run/build.log"; exit 1; }
+    dotnet build Visualizer.sln >"$run/build.log" 2>&1 || { tail -30 "$run/build.log"; exit 1; }
     touch "$site/bin/Host.dll"
 fi
 

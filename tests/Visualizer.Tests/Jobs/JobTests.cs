@@ -28,7 +28,7 @@ namespace Visualizer.Tests.Jobs
 
         private static string ListInstance(int pageSize)
         {
-            return Service.NewInstance(new { Type = "ListAndDetailsPage", VisualizerId = Web.Card, DetailsVisualizerId = Web.Details, DynamicFilteringEnabled = true, PagingEnabled = true, PageSize = pageSize });
+            return ContentService.NewInstance(new { Type = "ListAndDetailsPage", VisualizerId = Web.Card, DetailsVisualizerId = Web.Details, DynamicFilteringEnabled = true, PagingEnabled = true, PageSize = pageSize });
         }
 
         private static object ListSettings(string instance)
@@ -43,7 +43,7 @@ namespace Visualizer.Tests.Jobs
 
         private static string BasicInstance()
         {
-            return Service.NewInstance(new { Type = "Basic", VisualizerId = Plain, ContentItemIds = new[] { Banner } });
+            return ContentService.NewInstance(new { Type = "Basic", VisualizerId = Plain, ContentItemIds = new[] { Banner } });
         }
 
         private static object BasicSettings(string instance, string item = Banner)
@@ -104,7 +104,7 @@ namespace Visualizer.Tests.Jobs
             Web.Save(module, tab, ListSettings(ListInstance(3)));
             Web.Command("command=modulesetting&name=Visualizer_AdvancedFilter_Rewrite&moduleId=" + module + "&value="
                         + Uri.EscapeDataString("[{\"QueryStringParams\":[\"category\"],\"ODataFilterQueryFormat\":\"Category eq '[category]'\"}]"));
-            var tagged = Service.Articles().Where(i => i["Tags"].Any(t => new[] { "a", "b" }.Contains((string)t, StringComparer.OrdinalIgnoreCase)))
+            var tagged = ContentService.Articles().Where(i => i["Tags"].Any(t => new[] { "a", "b" }.Contains((string)t, StringComparer.OrdinalIgnoreCase)))
                 .OrderByDescending(i => (DateTime)i["UpdateDate"]).ThenBy(i => (string)i["Name"]).ToList();
 
             AssertPage(Web.Editor.Api("List/Get?page=2&filter=a,b", tab, module, edit: true), tagged, 2, 3);
@@ -126,9 +126,9 @@ namespace Visualizer.Tests.Jobs
         {
             var tab = Site.AddTab(Site.Unique("Job4"));
             int detail = Web.AddModule(tab), related = Web.AddModule(tab);
-            string first = Service.NewInstance(new { Type = "Detail", VisualizerId = Web.Details });
-            string second = Service.NewInstance(new { Type = "Detail", VisualizerId = Web.Details });
-            string relatedInstance = Service.NewInstance(new { Type = "ContentReferenced", VisualizerId = Web.Related });
+            string first = ContentService.NewInstance(new { Type = "Detail", VisualizerId = Web.Details });
+            string second = ContentService.NewInstance(new { Type = "Detail", VisualizerId = Web.Details });
+            string relatedInstance = ContentService.NewInstance(new { Type = "ContentReferenced", VisualizerId = Web.Related });
             Web.Save(detail, tab, DetailSettings(first));
             Web.Save(related, tab, new { VisualizerInstanceId = relatedInstance, VisualizerId = Web.Related, ContentTypeId = Web.Article, VisualizerType = "ContentReferenced", ReferencedVisualizerInstanceId = first });
 
@@ -140,7 +140,7 @@ namespace Visualizer.Tests.Jobs
             Assert.Equal(Sorted("VisualizerInstance:" + relatedInstance, "Visualizer:" + Web.Related, "ContentType:" + Web.Article, "ReferencedVisualizerInstance:" + second),
                 Related(related, 2));
             Assert.Equal(second, (string)JObject.Parse(Db.Text("SELECT Settings FROM StructuredContent_Visualizers_Versions WHERE ModuleId = @p0 AND Version = 2", related))["ReferencedVisualizerInstanceId"]);
-            Assert.True(Service.Exists(first), "the published version 1 still shows the first instance");
+            Assert.True(ContentService.Exists(first), "the published version 1 still shows the first instance");
         }
 
         [Fact]
@@ -201,8 +201,8 @@ namespace Visualizer.Tests.Jobs
             Assert.Equal(first, kept);
             Assert.NotEqual(first, renewed);
             var instance = "api/VisualizerInstances/" + BasicInstance();
-            Assert.Equal(HttpStatusCode.OK, Service.Status(instance, renewed));
-            Assert.Equal(HttpStatusCode.Unauthorized, Service.Status(instance, "no-token"));
+            Assert.Equal(HttpStatusCode.OK, ContentService.Status(instance, renewed));
+            Assert.Equal(HttpStatusCode.Unauthorized, ContentService.Status(instance, "no-token"));
         }
 
         [Fact]
@@ -237,13 +237,13 @@ namespace Visualizer.Tests.Jobs
             var tab = Site.AddTab(Site.Unique("Job10"));
             var module = Web.AddModule(tab);
             var visualizer = Site.NewId();
-            var instance = Service.NewInstance(new { Type = "List", VisualizerId = Web.Card, PagingEnabled = true, PageSize = 3 });
+            var instance = ContentService.NewInstance(new { Type = "List", VisualizerId = Web.Card, PagingEnabled = true, PageSize = 3 });
             Web.Save(module, tab, new { VisualizerInstanceId = instance, VisualizerId = visualizer, ContentTypeId = Web.Article, VisualizerType = "List" });
             Web.Anonymous.Api("List/Get?page=1", tab, module);
             const string valid = "SELECT COUNT(*) FROM StructuredContent_Visualizers_RenderResults WHERE ModuleId = @p0 AND Valid = @p1";
             Assert.Equal(1, Site.Sql(valid, module, 1));
 
-            Notify(tab, new { Action = "CreateOrUpdate", ContentItemId = (string)Service.Articles()[0]["Id"], ContentTypeId = Web.Article });
+            Notify(tab, new { Action = "CreateOrUpdate", ContentItemId = (string)ContentService.Articles()[0]["Id"], ContentTypeId = Web.Article });
 
             Assert.Equal(new[] { 0, 1 }, new[] { Site.Sql(valid, module, 1), Site.Sql(valid, module, 0) });
             Assert.Equal(1, Site.Sql("SELECT COUNT(*) FROM SearchDeletedItems WHERE JSON_VALUE(Document, '$.ModuleId') = @p0 AND JSON_VALUE(Document, '$.UniqueKey') = @p1",
@@ -282,7 +282,7 @@ namespace Visualizer.Tests.Jobs
             var tab = Site.AddTab(Site.Unique("Job12"));
             var module = Web.AddModule(tab);
             Web.Save(module, tab, ListSettings(ListInstance(4)));
-            var articles = Service.Articles();
+            var articles = ContentService.Articles();
             var newestFirst = articles.OrderByDescending(i => (DateTime)i["UpdateDate"]).ThenBy(i => (string)i["Name"]);
             var oldestFirst = articles.OrderBy(i => (DateTime)i["UpdateDate"]).ThenBy(i => (string)i["Id"], StringComparer.OrdinalIgnoreCase).ToList();
 
@@ -321,8 +321,8 @@ namespace Visualizer.Tests.Jobs
             Assert.Equal(new[] { "1", "3" }, Db.Versions(module).Select(v => v.Split(' ')[0]));
             Assert.Equal(Related(module, 1), Related(module, 3));
             Assert.Equal(first, (string)JObject.Parse(Db.Text("SELECT Settings FROM StructuredContent_Visualizers_Versions WHERE ModuleId = @p0 AND Version = 3", module))["VisualizerInstanceId"]);
-            Assert.False(Service.Exists(second), "the deleted version's instance goes");
-            Assert.True(Service.Exists(first));
+            Assert.False(ContentService.Exists(second), "the deleted version's instance goes");
+            Assert.True(ContentService.Exists(first));
         }
 
         [Fact]
@@ -337,9 +337,9 @@ namespace Visualizer.Tests.Jobs
 
             Assert.Equal(new[] { instance, instance }, new[] { (string)export["Settings"]["VisualizerInstanceId"], (string)export["VisualizerInstance"]["Id"] });
             Assert.Equal(Related(module, 1), Sorted(export["Relationships"].Select(r => r["Type"] + ":" + r["ItemId"]).ToArray()));
-            Assert.Equal((string)Service.Get("api/ContentTypes/" + Web.Article + "/BasicInfo")["Name"], (string)export["ContentTypeInfo"]["ContentTypeName"]);
-            Assert.Equal(new[] { (string)Service.Get("api/Visualizers/" + Web.Card + "/BasicInfo")["Name"] }, export["VisualizersInfo"].Select(v => (string)v["VisualizerName"]));
-            Assert.True((bool)Service.Get("api/ImportExport/Export/" + export["ExportToken"])["IsCompleted"]);
+            Assert.Equal((string)ContentService.Get("api/ContentTypes/" + Web.Article + "/BasicInfo")["Name"], (string)export["ContentTypeInfo"]["ContentTypeName"]);
+            Assert.Equal(new[] { (string)ContentService.Get("api/Visualizers/" + Web.Card + "/BasicInfo")["Name"] }, export["VisualizersInfo"].Select(v => (string)v["VisualizerName"]));
+            Assert.True((bool)ContentService.Get("api/ImportExport/Export/" + export["ExportToken"])["IsCompleted"]);
         }
 
         [Fact]
@@ -365,21 +365,21 @@ namespace Visualizer.Tests.Jobs
         {
             var tab = Site.AddTab(Site.Unique("Job16"));
             var module = Web.AddModule(tab);
-            var instance = Service.NewInstance(new { Type = "List", VisualizerId = Web.Card, PagingEnabled = true, PageSize = 3, ContentItemQuery = "Category eq 'News'" });
+            var instance = ContentService.NewInstance(new { Type = "List", VisualizerId = Web.Card, PagingEnabled = true, PageSize = 3, ContentItemQuery = "Category eq 'News'" });
             Web.Save(module, tab, new { VisualizerInstanceId = instance, VisualizerId = Web.Card, ContentTypeId = Web.Article, VisualizerType = "List", DetailsPageId = tab });
 
             var removed = Web.CommandJson("command=removemodule&soft=true&tabId=" + tab + "&moduleId=" + module);
 
             Assert.Equal(new[] { false, true }, new[] { (bool)removed["OnTab"], (bool)removed["ModuleExists"] });
             Assert.Equal(new[] { "1 published" }, Db.Versions(module));
-            Assert.True(Service.Exists(instance));
+            Assert.True(ContentService.Exists(instance));
 
             var deleted = Web.CommandJson("command=deletemodule&moduleId=" + module);
 
             Assert.False((bool)deleted["ModuleExists"]);
             Assert.Empty(Db.Versions(module));
             Assert.Empty(Db.Relationships(module, 1));
-            Assert.False(Service.Exists(instance), "the deleted module's instance goes at the content service");
+            Assert.False(ContentService.Exists(instance), "the deleted module's instance goes at the content service");
         }
 
         [Fact]
@@ -438,8 +438,8 @@ namespace Visualizer.Tests.Jobs
             var page = Site.Unique("Job20");
             var tab = Site.AddTab(page);
             var module = Web.AddModule(tab);
-            Web.Save(module, tab, DetailSettings(Service.NewInstance(new { Type = "Detail", VisualizerId = Web.Details })));
-            var slug = (string)Service.Articles()[0]["Slug"];
+            Web.Save(module, tab, DetailSettings(ContentService.NewInstance(new { Type = "Detail", VisualizerId = Web.Details })));
+            var slug = (string)ContentService.Articles()[0]["Slug"];
             var renamed = Site.Unique("renamed");
             UrlProviderController.Instance.AddSlugRedirection(renamed, slug);
 

@@ -50,7 +50,7 @@ namespace Visualizer.Tests.Rules
         public void ADraftIsOverwrittenAndItsReplacedInstanceDeleted()
         {
             var module = Site.AddModule(Site.AddTab(Site.Unique("Draft"), workflow: true));
-            string published = Site.NewId(), replaced = ContentService.CreateBasicInstance(), final = Site.NewId();
+            string published = Site.NewId(), replaced = Site.NewBasicInstance(), final = Site.NewId();
             string type = Site.NewId(), otherType = Site.NewId();
             try
             {
@@ -67,11 +67,11 @@ namespace Visualizer.Tests.Rules
                 Assert.Equal(published, VersionsRepository.Instance.GetVersionSettings(module.ModuleID, 1).VisualizerInstanceId);
                 Assert.Equal(new[] { "ContentType:" + otherType, "VisualizerInstance:" + final }, Related(module.ModuleID, 2));
                 Assert.Null(RenderResultMemoryCacheService.Instance.GetRenderResult(new CacheKey(module.ModuleID, 2)));
-                Assert.False(ContentService.InstanceExists(replaced), "the draft's replaced instance must be deleted at the service");
+                Assert.False(ContentService.Exists(replaced), "the draft's replaced instance must be deleted at the service");
             }
             finally
             {
-                ContentService.DeleteInstance(replaced);
+                ContentService.Delete(replaced);
             }
         }
     }

@@ -2,17 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Configuration;
 using System.Net;
-using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using DotNetNuke.Entities.Modules;
 using DotNetNuke.Entities.Modules.Definitions;
 using DotNetNuke.Framework;
-using MySqlConnector;
-using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
-using Xunit;
 using Welsatix.Microservices.Framework.Registry;
 using Welsatix.StructuredContent.Library.Components.VisualizerInstances.Dto;
 using Welsatix.StructuredContent.Visualizer.Components;
@@ -36,18 +31,11 @@ namespace Visualizer.Tests.Rules
 
         public static int Sql(string sql, params object[] args)
         {
-            using (var connection = new MySqlConnection(ConfigurationManager.ConnectionStrings["SiteSqlServer"].ConnectionString))
-            using (var command = new MySqlCommand(sql, connection))
+            return Db.Run(sql, args, command =>
             {
-                for (var i = 0; i < args.Length; i++)
-                {
-                    command.Parameters.AddWithValue("@p" + i, args[i]);
-                }
-
-                connection.Open();
                 var result = command.ExecuteScalar();
                 return result == null || result is DBNull ? 0 : Convert.ToInt32(result);
-            }
+            });
         }
 
         /// <summary>A page of portal 0; workflow on makes every saved version a draft.</summary>
@@ -60,6 +48,11 @@ namespace Visualizer.Tests.Rules
             }
 
             return tabId;
+        }
+
+        public static string NewBasicInstance()
+        {
+            return ContentService.NewInstance(new { Type = "Basic", VisualizerId = PlainHtmlVisualizer, ContentItemIds = new[] { WelcomeBanner } });
         }
 
         public static ModuleInfo AddModule(int tabId)
@@ -96,59 +89,6 @@ namespace Visualizer.Tests.Rules
                     Type = item.kind.ToString(),
                     VisualizerInstanceType = type.ToString()
                 });
-            }
-        }
-    }
-
-    /// <summary>Plain calls to the content service stand-in, for setting up and looking at its instances.</summary>
-    internal static class ContentService
-    {
-        private static string _token;
-
-        private static string Api => ConfigurationManager.AppSettings["Services.Endpoints.StructuredContent.Api"];
-
-        public static string CreateBasicInstance()
-        {
-            var body = new
-            {
-                Type = "Basic",
-                VisualizerId = Site.PlainHtmlVisualizer,
-                ContentItemIds = new[] { Site.WelcomeBanner }
-            };
-            var answer = Send(HttpMethod.Post, "api/VisualizerInstances?previousVisualizerInstanceId=" + Site.NewId(), body);
-            Assert.Equal(HttpStatusCode.OK, answer.Item1);
-            return (string)JObject.Parse(answer.Item2)["Id"];
-        }
-
-        public static bool InstanceExists(string id)
-        {
-            return Send(HttpMethod.Get, "api/VisualizerInstances/" + id, null).Item1 == HttpStatusCode.OK;
-        }
-
-        public static void DeleteInstance(string id)
-        {
-            Send(HttpMethod.Delete, "api/VisualizerInstances/" + id, null);
-        }
-
-        private static Tuple<HttpStatusCode, string> Send(HttpMethod method, string path, object body)
-        {
-            using (var client = new HttpClient { BaseAddress = new Uri(Api) })
-            {
-                if (_token == null)
-                {
-                    var signIn = new StringContent("{\"PortalId\":0,\"UserId\":1,\"Roles\":[\"Content Editors\"]}", Encoding.UTF8, "application/json");
-                    _token = (string)JObject.Parse(client.PostAsync("api/Tokens", signIn).Result.Content.ReadAsStringAsync().Result)["Token"];
-                }
-
-                var request = new HttpRequestMessage(method, path);
-                request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", _token);
-                if (body != null)
-                {
-                    request.Content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
-                }
-
-                var response = client.SendAsync(request).Result;
-                return Tuple.Create(response.StatusCode, response.Content.ReadAsStringAsync().Result);
             }
         }
     }

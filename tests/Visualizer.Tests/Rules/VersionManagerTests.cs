@@ -38,8 +38,8 @@ namespace Visualizer.Tests.Rules
         public void DeleteVersionDropsItsDataAndTheRemoteInstanceNoOtherVersionUses()
         {
             var moduleId = Site.AddModule(Site.AddTab(Site.Unique("Versions"))).ModuleID;
-            var shared = ContentService.CreateBasicInstance();
-            var own = ContentService.CreateBasicInstance();
+            var shared = Site.NewBasicInstance();
+            var own = Site.NewBasicInstance();
             try
             {
                 Site.AddVersion(moduleId, 1, true, shared, VisualizerType.Basic);
@@ -53,17 +53,17 @@ namespace Visualizer.Tests.Rules
                 Assert.Equal(2, VersionManager.Instance.GetLatestVersion(moduleId));
                 Assert.Empty(RelationshipRepository.Instance.GetRelationshipsByModuleIdVersion(moduleId, 3));
                 Assert.Null(RenderResultMemoryCacheService.Instance.GetRenderResult(new CacheKey(moduleId, 3)));
-                Assert.False(ContentService.InstanceExists(own), "the instance of the deleted version only must go");
+                Assert.False(ContentService.Exists(own), "the instance of the deleted version only must go");
 
                 VersionManager.Instance.DeleteVersion(moduleId, 0, 2);
 
-                Assert.True(ContentService.InstanceExists(shared), "version 1 still uses the instance");
+                Assert.True(ContentService.Exists(shared), "version 1 still uses the instance");
                 Assert.Equal(shared, VersionManager.Instance.GetVersionSettings(moduleId, 1).VisualizerInstanceId);
             }
             finally
             {
-                ContentService.DeleteInstance(shared);
-                ContentService.DeleteInstance(own);
+                ContentService.Delete(shared);
+                ContentService.Delete(own);
             }
         }
     }
