@@ -417,8 +417,7 @@ namespace Welsatix.StructuredContent.Visualizer.Components
 
                         visualizerInstances.ForEach(moduleId =>
                         {
-                            CreateNewRelatedContentVersionModule(moduleId, module.TabID,
-                                newVersionSettings.VisualizerInstanceId);
+                            CreateNewRelatedContentVersionModule(moduleId, newVersionSettings.VisualizerInstanceId);
                         });
                     }
                     else
@@ -438,7 +437,7 @@ namespace Welsatix.StructuredContent.Visualizer.Components
         /// version, since stored settings do not hold them. Only the referenced instance id
         /// changes.
         /// </summary>
-        private void CreateNewRelatedContentVersionModule(int moduleId, int tabId, string visualizerInstanceId)
+        private void CreateNewRelatedContentVersionModule(int moduleId, string visualizerInstanceId)
         {
             var latestVersion = _versionManager.GetLatestVersion(moduleId);
             var newVersion = latestVersion + 1;
@@ -460,9 +459,9 @@ namespace Welsatix.StructuredContent.Visualizer.Components
                 ReferencedVisualizerInstanceId = visualizerInstanceId
             };
 
-            // The module is loaded for the tab of the module being edited, so the referencing
-            // module is looked up on that tab.
-            var module = ServiceLocator<IModuleController, ModuleController>.Instance.GetModule(moduleId, tabId, false);
+            // The referencing module may sit on another page than the module being edited, so it is
+            // looked up on any tab.
+            var module = ServiceLocator<IModuleController, ModuleController>.Instance.GetModule(moduleId, Null.NullInteger, false);
 
             UpdateModule(module, newVersion, newSettings);
         }

@@ -55,8 +55,8 @@ namespace Welsatix.StructuredContent.Visualizer.Components.AdvancedQuery
                 }
 
                 var queryStringHasAllItems = true;
-                // A null parameter list makes this loop throw.
-                foreach (var queryStringParam in advancedQuery.QueryStringParams)
+                // A template without a parameter list is a fixed filter that needs no values.
+                foreach (var queryStringParam in advancedQuery.QueryStringParams ?? new string[0])
                 {
                     var queryStringValue = queryStringParams[queryStringParam];
                     // A missing or empty value rejects the whole template, and the next one is

@@ -26,7 +26,7 @@ namespace Welsatix.StructuredContent.Visualizer.Components.Cache
         /// </summary>
         private const string RenderResultListKey = "DNN_Visualizer_RenderResult_{0}_{1}_List_{2}.";
         private const string RenderResultListKeyWithTags = "DNN_Visualizer_RenderResult_{0}_{1}_List_{2}.{3}.";
-        private const string RenderResultListKeyWithFilter = "DNN_Visualizer_RenderResult_{0}_{1}_List_{2}.{3}.";
+        private const string RenderResultListKeyWithFilter = "DNN_Visualizer_RenderResult_{0}_{1}_List_{2}..{3}.";
         private const string RenderResultListKeyWithTagsAndWithFilter = "DNN_Visualizer_RenderResult_{0}_{1}_List_{2}.{3}.{4}.";
         
         private const string RenderResultDetailKey = "DNN_Visualizer_RenderResult_{0}_{1}_Detail_{2}.";

@@ -42,6 +42,7 @@ namespace Welsatix.StructuredContent.Visualizer.Components.ImportExport
         private readonly IEventLogController _eventLogController;
         private readonly ICloneModuleExecutionContext _cloneModuleExecutionContext;
         private static readonly ILog Logger = LoggerSource.Instance.GetLogger(typeof(ExportModuleService));
+        private static readonly TimeSpan ImportExportTimeout = TimeSpan.FromMinutes(10);
 
         /// <summary>
         /// Dependencies are resolved once per instance through service locators; GetFactory builds
@@ -168,10 +169,15 @@ namespace Welsatix.StructuredContent.Visualizer.Components.ImportExport
             // milliseconds; a missing or non-numeric value falls back to 2000.
             int checkInterval = GetImportExportCheckInterval();
             var checkExportResponse = _remoteImportExportService.CheckExport(portalId, exportToken);
-            // A null response counts as "not finished yet", so polling goes on; the loop has no
-            // timeout and blocks the calling thread until the remote side reports completion.
+            var deadline = DateTime.UtcNow + ImportExportTimeout;
+            // A null response counts as "not finished yet", so polling goes on; it blocks the
+            // calling thread until the remote side reports completion or the timeout is reached.
             while (checkExportResponse == null || !checkExportResponse.IsCompleted)
             {
+                if (DateTime.UtcNow > deadline)
+                {
+                    throw new TimeoutException($"Remote export with token {exportToken} did not complete within {ImportExportTimeout}");
+                }
                 Thread.Sleep(checkInterval);
                 checkExportResponse = _remoteImportExportService.CheckExport(portalId, exportToken);
             }

@@ -45,6 +45,7 @@ namespace Welsatix.StructuredContent.Visualizer.Components.ImportExport
         private readonly ICloneModuleExecutionContext _cloneModuleExecutionContext;
 
         private static readonly ILog Logger = LoggerSource.Instance.GetLogger(typeof(ImportModuleService));
+        private static readonly TimeSpan ImportExportTimeout = TimeSpan.FromMinutes(10);
 
         public ImportModuleService()
         {
@@ -299,15 +300,12 @@ namespace Welsatix.StructuredContent.Visualizer.Components.ImportExport
 
             var visualizerInstance = _visualizerInstancesRemoteRetryManager.Upsert(portalId, userId, previousVisualizerInstanceId, upsertRequest);
 
-            // A newly created instance has a new id, so the exported instance link must be
-            // remapped to it. An updated instance keeps the id already stored.
-            if (previousVisualizerInstanceId == null)
+            // The stored links are deleted and re-added from the export, so the exported instance
+            // link is remapped to the upserted instance, whether it was created or updated.
+            var replacement = GetReplacementForNewVisualizerInstance(visualizerInstance.Id, exportedInfo.Relationships);
+            if (replacement.ValidReplacement)
             {
-                var replacement = GetReplacementForNewVisualizerInstance(visualizerInstance.Id, exportedInfo.Relationships);
-                if (replacement.ValidReplacement)
-                {
-                    replacements.Add(replacement);
-                }
+                replacements.Add(replacement);
             }
 
             // These settings are written back, so the version saved later points at the upserted
@@ -340,8 +338,8 @@ namespace Welsatix.StructuredContent.Visualizer.Components.ImportExport
 
         /// <summary>
         /// Skipped while cloning a module. Otherwise it blocks the calling thread, polling until
-        /// the remote import reports completion. There is no timeout, so a process that never
-        /// completes keeps this call waiting.
+        /// the remote import reports completion; a process that has not completed within the
+        /// timeout fails the import.
         /// </summary>
         private void ImportLiquidContent(int portalId, ExportInfo exportedInfo)
         {
@@ -361,9 +359,14 @@ namespace Welsatix.StructuredContent.Visualizer.Components.ImportExport
             }
             var interval = GetImportExportCheckInterval();
             var importProcess = _remoteImportExportService.CheckImport(portalId, exportToken);
+            var deadline = DateTime.UtcNow + ImportExportTimeout;
             // A null status is treated as "not yet available", and polling continues.
             while (importProcess == null || !importProcess.IsCompleted)
             {
+                if (DateTime.UtcNow > deadline)
+                {
+                    throw new TimeoutException($"Remote import with token {exportToken} did not complete within {ImportExportTimeout}");
+                }
                 Thread.Sleep(interval);
                 importProcess = _remoteImportExportService.CheckImport(portalId, exportToken);
             }

@@ -29,7 +29,7 @@ namespace Welsatix.StructuredContent.Visualizer.Components.Remote
             SlugNotFound
         }
 
-        public NotFoundResultType Type { get; set; }
+        public NotFoundResultType? Type { get; set; }
     }
 
     /// <summary>

@@ -90,11 +90,11 @@ namespace Welsatix.StructuredContent.Visualizer.Components.UrlProvider
 
         public void DeleteSlugRedirection(string slug)
         {
-            // The cache is cleared before the row is deleted, so a request in between may cache
+            // The row is deleted before the cache is cleared, so a request in between cannot cache
             // the old redirect again.
-            ClearSlugCache(slug);
-
             _slugRedirectionRepository.DeleteSlugRedirection(slug);
+
+            ClearSlugCache(slug);
         }
 
         public void ClearTabCache(int tabId)

@@ -124,13 +124,13 @@ namespace Visualizer.Tests.Jobs
         [Fact]
         public void Job04_SavingANewDetailVersionGivesTheModulesReferencingItANewVersion()
         {
-            var tab = Site.AddTab(Site.Unique("Job4"));
-            int detail = Web.AddModule(tab), related = Web.AddModule(tab);
+            int tab = Site.AddTab(Site.Unique("Job4")), relatedTab = Site.AddTab(Site.Unique("Job4"));
+            int detail = Web.AddModule(tab), related = Web.AddModule(relatedTab);
             string first = ContentService.NewInstance(new { Type = "Detail", VisualizerId = Web.Details });
             string second = ContentService.NewInstance(new { Type = "Detail", VisualizerId = Web.Details });
             string relatedInstance = ContentService.NewInstance(new { Type = "ContentReferenced", VisualizerId = Web.Related });
             Web.Save(detail, tab, DetailSettings(first));
-            Web.Save(related, tab, new { VisualizerInstanceId = relatedInstance, VisualizerId = Web.Related, ContentTypeId = Web.Article, VisualizerType = "ContentReferenced", ReferencedVisualizerInstanceId = first });
+            Web.Save(related, relatedTab, new { VisualizerInstanceId = relatedInstance, VisualizerId = Web.Related, ContentTypeId = Web.Article, VisualizerType = "ContentReferenced", ReferencedVisualizerInstanceId = first });
 
             Web.Save(detail, tab, DetailSettings(second));
 

@@ -37,6 +37,14 @@ namespace Visualizer.Tests.Rules
         }
 
         [Fact]
+        public void ATemplateWithoutParametersGivesItsFixedFilter()
+        {
+            var module = ModuleWithSetting(@"[{ ""ODataFilterQueryFormat"": ""Featured eq true"" }]");
+
+            Assert.Equal("Featured eq true", AdvancedQueryManager.Instance.GetODataFilterQuery(module.ModuleID, module.TabID, HttpUtility.ParseQueryString("page=2")));
+        }
+
+        [Fact]
         public void ASettingThatIsNotJsonGivesNoFilter()
         {
             var module = ModuleWithSetting("[{ \"QueryStringParams\": [\"category\"");
