@@ -27,6 +27,10 @@ namespace Welsatix.StructuredContent.Visualizer.Components.Common
         /// </summary>
         public const int CacheTimeout = 20;
         public const CacheItemPriority CachePriority = CacheItemPriority.Normal;
+        /// <summary>
+        /// How long, in minutes, a module export or import waits for the remote process to complete.
+        /// </summary>
+        public const int ImportExportTimeout = 10;
         public const string ManageContentItemsPermissionKey = "MANAGECONTENTITEMS";
         public const string EditSettingsPermissionKey = "MANAGEVISUALIZERSETTINGS";
         internal const string DataContentItemsAttribute = "data-dnn-content-items";

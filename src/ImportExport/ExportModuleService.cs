@@ -17,6 +17,7 @@ using Welsatix.StructuredContent.Library.Components.OptIn;
 using Welsatix.StructuredContent.Library.Components.VisualizerInstances;
 using Welsatix.StructuredContent.Library.Components.VisualizerInstances.Dto;
 using Welsatix.StructuredContent.Library.Components.Visualizers;
+using Welsatix.StructuredContent.Visualizer.Components.Common;
 using Welsatix.StructuredContent.Visualizer.Components.Entities;
 using Welsatix.StructuredContent.Visualizer.Components.ImportExport.Dto;
 using Welsatix.StructuredContent.Visualizer.Components.Repositories;
@@ -42,7 +43,6 @@ namespace Welsatix.StructuredContent.Visualizer.Components.ImportExport
         private readonly IEventLogController _eventLogController;
         private readonly ICloneModuleExecutionContext _cloneModuleExecutionContext;
         private static readonly ILog Logger = LoggerSource.Instance.GetLogger(typeof(ExportModuleService));
-        private static readonly TimeSpan ImportExportTimeout = TimeSpan.FromMinutes(10);
 
         /// <summary>
         /// Dependencies are resolved once per instance through service locators; GetFactory builds
@@ -169,14 +169,14 @@ namespace Welsatix.StructuredContent.Visualizer.Components.ImportExport
             // milliseconds; a missing or non-numeric value falls back to 2000.
             int checkInterval = GetImportExportCheckInterval();
             var checkExportResponse = _remoteImportExportService.CheckExport(portalId, exportToken);
-            var deadline = DateTime.UtcNow + ImportExportTimeout;
+            var deadline = DateTime.UtcNow.AddMinutes(Constants.ImportExportTimeout);
             // A null response counts as "not finished yet", so polling goes on; it blocks the
             // calling thread until the remote side reports completion or the timeout is reached.
             while (checkExportResponse == null || !checkExportResponse.IsCompleted)
             {
                 if (DateTime.UtcNow > deadline)
                 {
-                    throw new TimeoutException($"Remote export with token {exportToken} did not complete within {ImportExportTimeout}");
+                    throw new TimeoutException($"Remote export with token {exportToken} did not complete within {Constants.ImportExportTimeout} minutes");
                 }
                 Thread.Sleep(checkInterval);
                 checkExportResponse = _remoteImportExportService.CheckExport(portalId, exportToken);

@@ -20,6 +20,7 @@ using Welsatix.StructuredContent.Library.Components.VisualizerInstances.Dto;
 using Welsatix.StructuredContent.Library.Components.Visualizers;
 using Welsatix.StructuredContent.Library.Components.Visualizers.Dto;
 using Welsatix.StructuredContent.Visualizer.Components.Cache;
+using Welsatix.StructuredContent.Visualizer.Components.Common;
 using Welsatix.StructuredContent.Visualizer.Components.Entities;
 using Welsatix.StructuredContent.Visualizer.Components.ImportExport.Dto;
 using Welsatix.StructuredContent.Visualizer.Components.Repositories;
@@ -45,7 +46,6 @@ namespace Welsatix.StructuredContent.Visualizer.Components.ImportExport
         private readonly ICloneModuleExecutionContext _cloneModuleExecutionContext;
 
         private static readonly ILog Logger = LoggerSource.Instance.GetLogger(typeof(ImportModuleService));
-        private static readonly TimeSpan ImportExportTimeout = TimeSpan.FromMinutes(10);
 
         public ImportModuleService()
         {
@@ -359,13 +359,13 @@ namespace Welsatix.StructuredContent.Visualizer.Components.ImportExport
             }
             var interval = GetImportExportCheckInterval();
             var importProcess = _remoteImportExportService.CheckImport(portalId, exportToken);
-            var deadline = DateTime.UtcNow + ImportExportTimeout;
+            var deadline = DateTime.UtcNow.AddMinutes(Constants.ImportExportTimeout);
             // A null status is treated as "not yet available", and polling continues.
             while (importProcess == null || !importProcess.IsCompleted)
             {
                 if (DateTime.UtcNow > deadline)
                 {
-                    throw new TimeoutException($"Remote import with token {exportToken} did not complete within {ImportExportTimeout}");
+                    throw new TimeoutException($"Remote import with token {exportToken} did not complete within {Constants.ImportExportTimeout} minutes");
                 }
                 Thread.Sleep(interval);
                 importProcess = _remoteImportExportService.CheckImport(portalId, exportToken);
