@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Web.Caching;
 using DotNetNuke.Common.Utilities;
 using DotNetNuke.Entities.Modules;
 using DotNetNuke.Entities.Portals;
@@ -9,6 +8,7 @@ using DotNetNuke.Entities.Users;
 using DotNetNuke.Instrumentation;
 using DotNetNuke.Framework;
 using Welsatix.StructuredContent.Visualizer.Components.Cache;
+using Welsatix.StructuredContent.Visualizer.Components.Common;
 using Welsatix.StructuredContent.Visualizer.Components.Entities;
 using Welsatix.StructuredContent.Visualizer.Components.Remote;
 using Welsatix.StructuredContent.Visualizer.Components.Repositories;
@@ -332,8 +332,7 @@ namespace Welsatix.StructuredContent.Visualizer.Components
 
         private static T GetCachedObject<T>(string key, CacheItemExpiredCallback callback, params object[] parameters)
         {
-            // 20 is the cache timeout in minutes passed to DataCache.
-            return DataCacheType.GetCachedData<T>(new CacheItemArgs(key, 20, CacheItemPriority.Normal, parameters), callback);
+            return DataCacheType.GetCachedData<T>(new CacheItemArgs(key, Constants.CacheTimeout, Constants.CachePriority, parameters), callback);
         }
 
         #endregion

@@ -4,6 +4,7 @@ using DotNetNuke.Entities.Modules;
 using DotNetNuke.Entities.Portals;
 using DotNetNuke.Framework;
 using DotNetNuke.Services.Log.EventLog;
+using Welsatix.StructuredContent.Visualizer.Components.Common;
 
 namespace Welsatix.StructuredContent.Visualizer.Components
 {
@@ -63,7 +64,7 @@ namespace Welsatix.StructuredContent.Visualizer.Components
         private static DesktopModuleInfo GetDesktopModule()
         {
             // Null.NullInteger asks for the module without limiting it to one portal.
-            return DesktopModuleController.GetDesktopModuleByModuleName("Visualizer", Null.NullInteger);
+            return DesktopModuleController.GetDesktopModuleByModuleName(Constants.ModuleName, Null.NullInteger);
         }
 
         #endregion

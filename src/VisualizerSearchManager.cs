@@ -202,7 +202,7 @@ namespace Welsatix.StructuredContent.Visualizer.Components
                 // url for a search url, since we need to genereate a search document for a detail every time that thing changes.
                 // So, to overcome this issue, when you want users to be directed to a detail item, use a url like "http://www.example.com/pagename/ContentItemSlug/name"
                 // and this friendly url will be translated to the module for indexing search
-                searchDocument.QueryString = string.Format("{0}={1}", "ContentItemSlug", renderResult.Slug);
+                searchDocument.QueryString = string.Format("{0}={1}", Constants.RequestContentItemSlugParamName, renderResult.Slug);
                 // The item name replaces the module title as the result title.
                 searchDocument.Title = renderResult.Name;
                 
@@ -218,7 +218,7 @@ namespace Welsatix.StructuredContent.Visualizer.Components
         /// </summary>
         private void DeleteAllSearchDocuments(int moduleId, int portalId)
         {
-            var moduleDefinition = ModuleDefinitionController.GetModuleDefinitionByFriendlyName("Visualizer");
+            var moduleDefinition = ModuleDefinitionController.GetModuleDefinitionByFriendlyName(Constants.ModuleName);
             var searchDocument = new SearchDocumentToDelete
             {
                 PortalId = portalId,

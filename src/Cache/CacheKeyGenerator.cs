@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using DotNetNuke.Framework;
 using Welsatix.StructuredContent.Visualizer.Components.Cache.Dto;
+using Welsatix.StructuredContent.Visualizer.Components.Common;
 using Welsatix.StructuredContent.Library.Components.VisualizerInstances.Dto;
 
 namespace Welsatix.StructuredContent.Visualizer.Components.Cache
@@ -15,30 +16,30 @@ namespace Welsatix.StructuredContent.Visualizer.Components.Cache
         /// <summary>
         /// The trailing underscore stops module 1 from matching module 12 when clearing by prefix.
         /// </summary>
-        private const string RenderResultCachePrefix = "DNN_Visualizer_RenderResult_{0}_";
+        private const string RenderResultCachePrefix = Constants.CachePrefix + "RenderResult_{0}_";
         /// <summary>
         /// For example, module 5 at version 3 gives "DNN_Visualizer_RenderResult_5_3_".
         /// </summary>
-        private const string RenderResultVersionCachePrefix = "DNN_Visualizer_RenderResult_{0}_{1}_";
+        private const string RenderResultVersionCachePrefix = Constants.CachePrefix + "RenderResult_{0}_{1}_";
 
         /// <summary>
         /// The trailing dot ends the page number, so page 1 does not prefix-match page 10.
         /// </summary>
-        private const string RenderResultListKey = "DNN_Visualizer_RenderResult_{0}_{1}_List_{2}.";
-        private const string RenderResultListKeyWithTags = "DNN_Visualizer_RenderResult_{0}_{1}_List_{2}.{3}.";
-        private const string RenderResultListKeyWithFilter = "DNN_Visualizer_RenderResult_{0}_{1}_List_{2}..{3}.";
-        private const string RenderResultListKeyWithTagsAndWithFilter = "DNN_Visualizer_RenderResult_{0}_{1}_List_{2}.{3}.{4}.";
+        private const string RenderResultListKey = Constants.CachePrefix + "RenderResult_{0}_{1}_List_{2}.";
+        private const string RenderResultListKeyWithTags = Constants.CachePrefix + "RenderResult_{0}_{1}_List_{2}.{3}.";
+        private const string RenderResultListKeyWithFilter = Constants.CachePrefix + "RenderResult_{0}_{1}_List_{2}..{3}.";
+        private const string RenderResultListKeyWithTagsAndWithFilter = Constants.CachePrefix + "RenderResult_{0}_{1}_List_{2}.{3}.{4}.";
         
-        private const string RenderResultDetailKey = "DNN_Visualizer_RenderResult_{0}_{1}_Detail_{2}.";
-        private const string RenderResultRelatedContentKey = "DNN_Visualizer_RenderResult_{0}_{1}_RelatedContent_{2}.";
+        private const string RenderResultDetailKey = Constants.CachePrefix + "RenderResult_{0}_{1}_Detail_{2}.";
+        private const string RenderResultRelatedContentKey = Constants.CachePrefix + "RenderResult_{0}_{1}_RelatedContent_{2}.";
 
         /// <summary>
         /// These have no trailing separator so they act as prefixes covering every slug, page, tag
         /// and filter of that kind.
         /// </summary>
-        private const string AllRenderResultDetailsKey = "DNN_Visualizer_RenderResult_{0}_{1}_Detail";
-        private const string AllRenderResultListsKey = "DNN_Visualizer_RenderResult_{0}_{1}_List";
-        private const string AllRenderResultRelatedContentKey = "DNN_Visualizer_RenderResult_{0}_{1}_RelatedContent";
+        private const string AllRenderResultDetailsKey = Constants.CachePrefix + "RenderResult_{0}_{1}_Detail";
+        private const string AllRenderResultListsKey = Constants.CachePrefix + "RenderResult_{0}_{1}_List";
+        private const string AllRenderResultRelatedContentKey = Constants.CachePrefix + "RenderResult_{0}_{1}_RelatedContent";
 
         /// <summary>
         /// Prefix for every version of one module, used when the module's results are deleted

@@ -23,7 +23,7 @@ namespace Welsatix.StructuredContent.Visualizer.Components.Common
         /// </summary>
         public const string CachePrefix = "DNN_Visualizer_";
         /// <summary>
-        /// Used as the memory cache lifetime for render results.
+        /// Memory cache lifetime, in minutes.
         /// </summary>
         public const int CacheTimeout = 20;
         public const CacheItemPriority CachePriority = CacheItemPriority.Normal;

@@ -6,6 +6,7 @@ using DotNetNuke.Entities.Modules.Actions;
 using DotNetNuke.Entities.Portals;
 using DotNetNuke.Framework;
 using DotNetNuke.Services.Exceptions;
+using Welsatix.StructuredContent.Visualizer.Components.Common;
 using Welsatix.StructuredContent.Visualizer.Components.UrlProvider;
 
 namespace Welsatix.StructuredContent.Visualizer.Components.Integrations
@@ -95,7 +96,7 @@ namespace Welsatix.StructuredContent.Visualizer.Components.Integrations
         {
             if (module == null)
                 return false;
-            return module.ModuleDefinition.DefinitionName == "Visualizer";
+            return module.ModuleDefinition.DefinitionName == Constants.ModuleName;
         }
     }
 }

@@ -1,6 +1,7 @@
 using Welsatix.Microservices.Framework.Registry;
 using DotNetNuke.Framework;
 using System;
+using Welsatix.StructuredContent.Visualizer.Components.Common;
 
 namespace Welsatix.StructuredContent.Visualizer.Components.Repositories
 {
@@ -19,7 +20,7 @@ namespace Welsatix.StructuredContent.Visualizer.Components.Repositories
             // The second argument is the address to use when the registry holds no value for the
             // key.
             return ServiceLocator<IRegistryService, RegistryService>.Instance.GetEndpoint(
-                "Services.Endpoints.StructuredContent.Visualizer",
+                Constants.ServiceEndPointVisualizerConfigKey,
                 "https://content-api.example/content/visualizer");
         }
     }

@@ -10,6 +10,7 @@ using DotNetNuke.Entities.Portals;
 using DotNetNuke.Entities.Tabs;
 using DotNetNuke.Entities.Urls;
 using DotNetNuke.Framework;
+using Welsatix.StructuredContent.Visualizer.Components.Common;
 
 namespace Welsatix.StructuredContent.Visualizer.Components.UrlProvider
 {
@@ -24,7 +25,7 @@ namespace Welsatix.StructuredContent.Visualizer.Components.UrlProvider
         private const string DoNotRewriteRegex = "/DesktopModules/|/ctl/|/Providers/|/LinkClick\\.aspx|/Sitemap\\.aspx|/profilepic\\.ashx|/DnnImageHandler\\.ashx|/DependencyHandler\\.axd|/__browserLink/|/API/";
 
         private static readonly Regex ReplacingRegEx = new Regex("ContentItemSlug/(?<slug>[^/]+)", RegexOptions.IgnoreCase);
-        private readonly string[] _knownParameters = {"ContentItemSlug", "Page", "filter", "ctl"};
+        private readonly string[] _knownParameters = {Constants.RequestContentItemSlugParamName, Constants.RequestPageParamName, Constants.RequestFilterByTagsParamName, "ctl"};
 
         /// <summary>
         /// Always true, so the platform keeps building page paths itself and this provider only
@@ -133,7 +134,7 @@ namespace Welsatix.StructuredContent.Visualizer.Components.UrlProvider
                 // Otherwise the slug segment is replaced by a ContentItemSlug query value and the
                 // remaining segments are kept.
                 resolvedUrlParams.RemoveAt(slugParameterIndex);
-                return string.Format("&{0}={1}", "ContentItemSlug", resolution.RedirectTo)
+                return string.Format("&{0}={1}", Constants.RequestContentItemSlugParamName, resolution.RedirectTo)
                        + CreateQueryStringFromParameters(resolvedUrlParams.ToArray(), -1);
             }
 
@@ -142,7 +143,7 @@ namespace Welsatix.StructuredContent.Visualizer.Components.UrlProvider
                 return "";
             }
             
-            return string.Format("&{0}={1}", "ContentItemSlug", slug);
+            return string.Format("&{0}={1}", Constants.RequestContentItemSlugParamName, slug);
         }
 
         private bool IsKnownParameter(string parameter)

@@ -1,8 +1,8 @@
 using System;
 using System.Linq;
-using System.Web.Caching;
 using DotNetNuke.Common.Utilities;
 using DotNetNuke.Framework;
+using Welsatix.StructuredContent.Visualizer.Components.Common;
 using Welsatix.StructuredContent.Visualizer.Components.Repositories;
 
 namespace Welsatix.StructuredContent.Visualizer.Components.UrlProvider
@@ -13,8 +13,8 @@ namespace Welsatix.StructuredContent.Visualizer.Components.UrlProvider
         /// The key says "List" but caches the detail-type check; ClearTabCache must use this same
         /// key.
         /// </summary>
-        private const string ContainsVisualizerModuleOfListTypeKey = "DNN_Visualizer_ContainsVisualizerModuleOfListType_{0}";
-        private const string ResolveSlugKey = "DNN_Visualizer_ResolveSlug_{0}";
+        private const string ContainsVisualizerModuleOfListTypeKey = Constants.CachePrefix + "ContainsVisualizerModuleOfListType_{0}";
+        private const string ResolveSlugKey = Constants.CachePrefix + "ResolveSlug_{0}";
 
         private readonly ISlugRedirectionRepository _slugRedirectionRepository;
         private readonly IModulesRepository _modulesRepository;
@@ -35,8 +35,8 @@ namespace Welsatix.StructuredContent.Visualizer.Components.UrlProvider
             return CBO.GetCachedObject<bool>(
                 new CacheItemArgs(
                     String.Format(ContainsVisualizerModuleOfListTypeKey, tabId),
-                    20,
-                    CacheItemPriority.Normal,
+                    Constants.CacheTimeout,
+                    Constants.CachePriority,
                     tabId
                 ),
                 ContainsVisualizerModuleOfDetailTypeCallback);
@@ -63,8 +63,8 @@ namespace Welsatix.StructuredContent.Visualizer.Components.UrlProvider
             var resolution = CBO.GetCachedObject<SlugResolution>(
                 new CacheItemArgs(
                     String.Format(ResolveSlugKey, slug),
-                    20,
-                    CacheItemPriority.Normal,
+                    Constants.CacheTimeout,
+                    Constants.CachePriority,
                     slug
                 ),
                 ResolveSlugCallback);

@@ -72,7 +72,7 @@ namespace Welsatix.StructuredContent.Visualizer
 
         private void InitializeRender()
         {
-            var paramContentItemSlug = Request.Params["ContentItemSlug"];
+            var paramContentItemSlug = Request.Params[Constants.RequestContentItemSlugParamName];
             var isDetailPageCall = !string.IsNullOrEmpty(paramContentItemSlug);
             var currentPageUrl = Globals.NavigateURL();
             var language = Localization.GetPageLanguage(ModuleConfiguration);
@@ -230,9 +230,7 @@ namespace Welsatix.StructuredContent.Visualizer
 
         private void RegisterModuleScript(string name)
         {
-            const string modulePath = "~/DesktopModules/DrameTra/StructuredContentVisualizer/";
-
-            ClientResourceManager.RegisterScript(Page, $"{modulePath}ClientScripts/{name}");
+            ClientResourceManager.RegisterScript(Page, $"{Constants.ModuleInstallationRelativePath}ClientScripts/{name}");
         }
 
         private void ShowSettingsNotSetWarningIfNeeded()
@@ -301,7 +299,7 @@ namespace Welsatix.StructuredContent.Visualizer
                 // This yields a JSON string. It is stored as an attribute value, which
                 // HtmlGenericControl encodes when rendering.
                 dynamic jsonObject = JsonConvert.SerializeObject(renderResult.Metadata);
-                ScopeWrapper.Attributes.Add("data-dnn-content-items", jsonObject);
+                ScopeWrapper.Attributes.Add(Constants.DataContentItemsAttribute, jsonObject);
             }
             catch (Exception ex)
             {
@@ -334,7 +332,7 @@ namespace Welsatix.StructuredContent.Visualizer
         {
             // A missing parameter means page 1. Zero, negative or non-numeric values throw
             // InvalidPageException, which is caught in InitializeRender.
-            var pageParam = Request.Params["Page"];
+            var pageParam = Request.Params[Constants.RequestPageParamName];
 
             if (pageParam == null)
             {
@@ -372,7 +370,7 @@ namespace Welsatix.StructuredContent.Visualizer
 
         private string[] GetTagsFiltering(Settings settings)
         {
-            var queryStringFilter = Request.Params["filter"];
+            var queryStringFilter = Request.Params[Constants.RequestFilterByTagsParamName];
             return SettingsHelper.GetTagsFiltering(settings, queryStringFilter);
         }
 
@@ -400,7 +398,7 @@ namespace Welsatix.StructuredContent.Visualizer
                      LocalizeString("ManageContent"),
                      "EditContent.Action",
                      "",
-                     "~/DesktopModules/DrameTra/StructuredContentVisualizer/Images/content.svg",
+                     Constants.ModuleInstallationRelativePath + "Images/content.svg",
                      JavascriptCall(
                          ModuleId,
                          isDraftVersion,
@@ -420,7 +418,7 @@ namespace Welsatix.StructuredContent.Visualizer
                         LocalizeString("ManageSettings"),
                         "EditContent.Action",
                         "",
-                        "~/DesktopModules/DrameTra/StructuredContentVisualizer/Images/visualizer.svg",
+                        Constants.ModuleInstallationRelativePath + "Images/visualizer.svg",
                         JavascriptCall(
                              ModuleId,
                              isDraftVersion,
@@ -439,8 +437,8 @@ namespace Welsatix.StructuredContent.Visualizer
         {
             return new Permissions
             {
-                ManageContent = ModulePermissionController.HasModulePermission(modulePermissions, "MANAGECONTENTITEMS"),
-                EditSettings = ModulePermissionController.HasModulePermission(modulePermissions, "MANAGEVISUALIZERSETTINGS")
+                ManageContent = ModulePermissionController.HasModulePermission(modulePermissions, Constants.ManageContentItemsPermissionKey),
+                EditSettings = ModulePermissionController.HasModulePermission(modulePermissions, Constants.EditSettingsPermissionKey)
             };
         }
 

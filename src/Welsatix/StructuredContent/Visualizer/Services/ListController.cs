@@ -16,7 +16,7 @@ namespace Welsatix.StructuredContent.Visualizer.Services
     /// <summary>
     /// It provides a formatted list with the visualization of the structured content items.
     /// </summary>
-    [SupportedModules("Visualizer")]
+    [SupportedModules(Components.Common.Constants.ModuleName)]
     [DnnModuleAuthorize(AccessLevel = SecurityAccessLevel.View)]
     [DnnExceptionFilter]
     public class ListController : DnnApiController

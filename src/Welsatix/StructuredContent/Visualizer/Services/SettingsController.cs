@@ -4,6 +4,7 @@ namespace Welsatix.StructuredContent.Visualizer.Services
     using System.Net.Http;
     using System.Web.Http;
     using Components;
+    using Components.Common;
     using Components.Entities;
     using Components.Repositories;
     using DotNetNuke.Web.Api;
@@ -13,7 +14,7 @@ namespace Welsatix.StructuredContent.Visualizer.Services
     /// Controls the visualizer settings and how it is rendered.
     /// </summary>
     [DnnAuthorize]
-    [DnnModuleAuthorize(AccessLevel = DotNetNuke.Security.SecurityAccessLevel.Edit, PermissionKey = "MANAGEVISUALIZERSETTINGS")]
+    [DnnModuleAuthorize(AccessLevel = DotNetNuke.Security.SecurityAccessLevel.Edit, PermissionKey = Constants.EditSettingsPermissionKey)]
     [DnnExceptionFilter]
     public class SettingsController : DnnApiController
     {

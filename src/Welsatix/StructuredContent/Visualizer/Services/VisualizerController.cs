@@ -9,6 +9,7 @@ namespace Welsatix.StructuredContent.Visualizer.Services
     using System.Web.Http;
     using System.Web.UI;
     using Visualizer.Components;
+    using Visualizer.Components.Common;
     using Visualizer.Components.ImportExport;
     using Visualizer.Components.Repositories;
     using DotNetNuke.Common;
@@ -159,7 +160,7 @@ namespace Welsatix.StructuredContent.Visualizer.Services
 
         private static string GetScriptBaseUrl()
         {
-            return Globals.ResolveUrl("~/DesktopModules/DrameTra/StructuredContentVisualizer/ClientScripts");
+            return Globals.ResolveUrl(Constants.ModuleInstallationRelativePath + "ClientScripts");
         }
 
         private static string StructuredContentVisualizerBundleUrl
