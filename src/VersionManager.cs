@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Linq;
 using DotNetNuke.Common.Utilities;
 using DotNetNuke.Entities.Modules;
@@ -14,8 +15,6 @@ using Welsatix.StructuredContent.Visualizer.Components.Remote;
 using Welsatix.StructuredContent.Visualizer.Components.Repositories;
 using Welsatix.StructuredContent.Visualizer.Components.Repositories.Dto;
 using Settings = Welsatix.StructuredContent.Visualizer.Components.Repositories.Dto.Settings;
-
-using DataCacheType = DotNetNuke.Common.Utilities.DataCache;
 
 namespace Welsatix.StructuredContent.Visualizer.Components
 {
@@ -248,13 +247,13 @@ namespace Welsatix.StructuredContent.Visualizer.Components
         /// Falls back to module settings only when no stored version settings exist; may return
         /// null.
         /// </summary>
-        public Settings GetVersionSettings(int moduleId, int version, global::System.Collections.Hashtable moduleSettings = null)
+        public Settings GetVersionSettings(int moduleId, int version, Hashtable moduleSettings = null)
         {
             return GetVersionSettingsInternal(moduleId, version) ??
                    GetFromModuleSettingsAndMigrateIfNecessary(moduleId, version, moduleSettings);
         }
 
-        private Settings GetFromModuleSettingsAndMigrateIfNecessary(int moduleId, int version, global::System.Collections.Hashtable moduleSettings)
+        private Settings GetFromModuleSettingsAndMigrateIfNecessary(int moduleId, int version, Hashtable moduleSettings)
         {
             // Migration applies only to version 1 of a module whose latest version is 1, and only
             // when module settings are supplied.
@@ -303,7 +302,7 @@ namespace Welsatix.StructuredContent.Visualizer.Components
             _settingsRepository.RemoveSettings(moduleId);
             _renderResultCacheService.DeleteAllRenderResult(moduleId);
             // Clears every cache entry whose key starts with this module's prefix.
-            DataCacheType.ClearCache(string.Format(CacheKeyPrefix, moduleId));
+            DataCache.ClearCache(string.Format(CacheKeyPrefix, moduleId));
         }
 
         public bool PreviousVersionsExist(int moduleId)
@@ -319,20 +318,20 @@ namespace Welsatix.StructuredContent.Visualizer.Components
 
         private static void SetCachedVersions(int moduleId, int latestVersion, int publishedVersion)
         {
-            DataCacheType.SetCache(string.Format(LatestVersionCacheKey, moduleId), latestVersion);
-            DataCacheType.SetCache(string.Format(PublishedVersionCacheKey, moduleId), publishedVersion);
+            DataCache.SetCache(string.Format(LatestVersionCacheKey, moduleId), latestVersion);
+            DataCache.SetCache(string.Format(PublishedVersionCacheKey, moduleId), publishedVersion);
         }
 
         private static void ClearCachedVersion(int moduleId, int version)
         {
-            DataCacheType.ClearCache(string.Format(VersionSettingsCacheKey, moduleId, version));
-            DataCacheType.ClearCache(string.Format(LatestVersionCacheKey, moduleId));
-            DataCacheType.ClearCache(string.Format(PublishedVersionCacheKey, moduleId));
+            DataCache.ClearCache(string.Format(VersionSettingsCacheKey, moduleId, version));
+            DataCache.ClearCache(string.Format(LatestVersionCacheKey, moduleId));
+            DataCache.ClearCache(string.Format(PublishedVersionCacheKey, moduleId));
         }
 
         private static T GetCachedObject<T>(string key, CacheItemExpiredCallback callback, params object[] parameters)
         {
-            return DataCacheType.GetCachedData<T>(new CacheItemArgs(key, Constants.CacheTimeout, Constants.CachePriority, parameters), callback);
+            return DataCache.GetCachedData<T>(new CacheItemArgs(key, Constants.CacheTimeout, Constants.CachePriority, parameters), callback);
         }
 
         #endregion

@@ -82,8 +82,7 @@ namespace Welsatix.StructuredContent.Visualizer.Components.Cache
                 return keyForDetail;
             }
 
-            var keyForList = GetKeyForList(key);
-            return keyForList;
+            return GetKeyForList(key);
         }
 
         /// <summary>

@@ -46,8 +46,7 @@ namespace Welsatix.StructuredContent.Visualizer.Components.Cache
         private RenderResultMetadata GetRenderResultCallback(CacheItemArgs cacheItemArgs)
         {
             var cacheKey = (CacheKey)cacheItemArgs.ParamList[0];
-            var renderResult = _renderResultPermanentCacheService.GetRenderResult(cacheKey);
-            return renderResult;
+            return _renderResultPermanentCacheService.GetRenderResult(cacheKey);
         }
 
         /// <summary>

@@ -58,7 +58,7 @@ namespace Welsatix.StructuredContent.Visualizer.Components.ImportExport
             _visualizerInstancesRemoteRetryManager = ServiceLocator<IVisualizerInstancesRemoteManager, VisualizerInstancesRemoteRetryManager>.Instance;
             _renderResultCacheService = ServiceLocator<IRenderResultCacheService, RenderResultMemoryCacheService>.Instance;
             _visualizerSearchManager = ServiceLocator<IVisualizerSearchManager, VisualizerSearchManager>.Instance;
-            _eventLogController = ServiceLocator<global::DotNetNuke.Services.Log.EventLog.IEventLogController, global::DotNetNuke.Services.Log.EventLog.EventLogController>.Instance;
+            _eventLogController = ServiceLocator<IEventLogController, EventLogController>.Instance;
             _cloneModuleExecutionContext = ServiceLocator<ICloneModuleExecutionContext, CloneModuleExecutionContext>.Instance;
         }
 

@@ -72,7 +72,7 @@ namespace Welsatix.StructuredContent.Visualizer.Components.Remote
         {
             // Retry(3) means up to four attempts in total; the handler runs before each retry, so
             // after the fourth failure the exception is rethrown to the caller.
-            var policy = Policy.Handle<HttpException>(ex => RetryPolicyHelper.HttpStatusCodesWorthRetrying.Any(s => (int)s == ex.GetHttpCode()))
+            return Policy.Handle<HttpException>(ex => RetryPolicyHelper.HttpStatusCodesWorthRetrying.Any(s => (int)s == ex.GetHttpCode()))
                 .Retry(3, (exception, retryCount, context) =>
                 {
                     if (Logger.IsInfoEnabled)
@@ -83,8 +83,6 @@ namespace Welsatix.StructuredContent.Visualizer.Components.Remote
                     // one instead of repeating the same rejected credentials.
                     HandleUnauthorizedHttpException(portalId, exception);
                 });
-
-            return policy;
         }
 
         /// <summary>

@@ -44,9 +44,7 @@ namespace Welsatix.StructuredContent.Visualizer.Components.Repositories
         /// </summary>
         public IEnumerable<Dto.Item> GetItemsByModuleId(int moduleId)
         {
-            var items = CBO.FillCollection<Dto.Item>(_dataProvider.ExecuteReader("StructuredContent_Visualizers_GetItemsByModuleId", moduleId));
-
-            return items;
+            return CBO.FillCollection<Dto.Item>(_dataProvider.ExecuteReader("StructuredContent_Visualizers_GetItemsByModuleId", moduleId));
         }
 
         /// <summary>
@@ -55,9 +53,7 @@ namespace Welsatix.StructuredContent.Visualizer.Components.Repositories
         /// </summary>
         public IEnumerable<Dto.Item> GetItemsByModuleIdVersion(int moduleId, int version)
         {
-            var items = CBO.FillCollection<Dto.Item>(_dataProvider.ExecuteReader("StructuredContent_Visualizers_GetItemsByModuleIdVersion", moduleId, version));
-
-            return items;
+            return CBO.FillCollection<Dto.Item>(_dataProvider.ExecuteReader("StructuredContent_Visualizers_GetItemsByModuleIdVersion", moduleId, version));
         }
 
         public IEnumerable<Relationship> GetRelationshipsByItemId(string itemId)

@@ -96,7 +96,7 @@ namespace Welsatix.StructuredContent.Visualizer.Components.UrlProvider
                 return "";
             }
 
-            var slug = (string) null;
+            string slug = null;
             var slugParameterIndex = -1;
 
             // Any known parameter anywhere aborts rewriting; otherwise the last segment is kept as

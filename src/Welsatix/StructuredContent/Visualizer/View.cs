@@ -298,8 +298,7 @@ namespace Welsatix.StructuredContent.Visualizer
             {
                 // This yields a JSON string. It is stored as an attribute value, which
                 // HtmlGenericControl encodes when rendering.
-                dynamic jsonObject = JsonConvert.SerializeObject(renderResult.Metadata);
-                ScopeWrapper.Attributes.Add(Constants.DataContentItemsAttribute, jsonObject);
+                ScopeWrapper.Attributes.Add(Constants.DataContentItemsAttribute, JsonConvert.SerializeObject(renderResult.Metadata));
             }
             catch (Exception ex)
             {

@@ -28,8 +28,7 @@ namespace Welsatix.StructuredContent.Visualizer.Services
         [HttpGet]
         public HttpResponseMessage GetDocuments(string keyword, int folderId, bool loadRecent)
         {
-            var portalSettings = PortalSettings.Current;
-            var portalId = portalSettings.PortalId;
+            var portalId = PortalSettings.Current.PortalId;
 
             var files = _fileBrowserController.GetDocuments(portalId, folderId, keyword, loadRecent);
 
@@ -39,8 +38,7 @@ namespace Welsatix.StructuredContent.Visualizer.Services
         [HttpGet]
         public HttpResponseMessage GetImages(string keyword, int folderId, bool loadRecent)
         {
-            var portalSettings = PortalSettings.Current;
-            var portalId = portalSettings.PortalId;
+            var portalId = PortalSettings.Current.PortalId;
 
             var files = _fileBrowserController.GetImages(portalId, folderId, keyword, loadRecent);
 
