@@ -148,20 +148,20 @@ namespace Welsatix.StructuredContent.Visualizer.Components
             var versionSettings = GetVersionSettingsInternal(moduleId, version);
 
             var latestVersion = GetLatestVersion(moduleId);
-            var version2 = latestVersion + 1;
+            var newVersion = latestVersion + 1;
 
 
             // Live settings are written before the version row and relationships so the new
             // version matches what the module shows.
             _settingsRepository.SetSettings(moduleId, versionSettings);
-            _versionsRepository.AddOrUpdateVersion(moduleId, version2, true, versionSettings);
-            CopyItemModuleRelationships(moduleId, version, version2);
+            _versionsRepository.AddOrUpdateVersion(moduleId, newVersion, true, versionSettings);
+            CopyItemModuleRelationships(moduleId, version, newVersion);
 
             // The new version is both latest and published, so both cached numbers are set
             // directly instead of cleared.
-            SetCachedVersions(moduleId, version2, version2);
+            SetCachedVersions(moduleId, newVersion, newVersion);
 
-            return version2;
+            return newVersion;
         }
 
         /// <summary>

@@ -410,12 +410,12 @@ namespace Welsatix.StructuredContent.Visualizer.Components
                         var newVersionSettings = _versionManager.GetVersionSettings(module.ModuleID, newVersion);
                         // Distinct keeps one new version per referencing module, even if it has
                         // several matching relationships.
-                        var visualizerInstances =
+                        var referencingModuleIds =
                             _relationshipRepository.GetRelationshipsByItemId(oldVersionSettings.VisualizerInstanceId)
                                 .Where(r => r.Type == ItemTypes.ReferencedVisualizerInstance.ToString())
                                 .Select(r => r.ModuleId).Distinct();
 
-                        visualizerInstances.ForEach(moduleId =>
+                        referencingModuleIds.ForEach(moduleId =>
                         {
                             CreateNewRelatedContentVersionModule(moduleId, newVersionSettings.VisualizerInstanceId);
                         });

@@ -347,7 +347,7 @@ namespace Welsatix.StructuredContent.Visualizer.Components.ImportExport
             {
                 return;
             }
-            var exportToken = _remoteImportExportService
+            var importToken = _remoteImportExportService
                 .Import(portalId, new ImportRequest()
                 {
                     ExportToken = exportedInfo.ExportToken,
@@ -355,25 +355,25 @@ namespace Welsatix.StructuredContent.Visualizer.Components.ImportExport
                 });
             if (Logger.IsInfoEnabled)
             {
-                Logger.Info($"Remote import started with token: {exportToken}");
+                Logger.Info($"Remote import started with token: {importToken}");
             }
             var interval = GetImportExportCheckInterval();
-            var importProcess = _remoteImportExportService.CheckImport(portalId, exportToken);
+            var importProcess = _remoteImportExportService.CheckImport(portalId, importToken);
             var deadline = DateTime.UtcNow.AddMinutes(Constants.ImportExportTimeout);
             // A null status is treated as "not yet available", and polling continues.
             while (importProcess == null || !importProcess.IsCompleted)
             {
                 if (DateTime.UtcNow > deadline)
                 {
-                    throw new TimeoutException($"Remote import with token {exportToken} did not complete within {Constants.ImportExportTimeout} minutes");
+                    throw new TimeoutException($"Remote import with token {importToken} did not complete within {Constants.ImportExportTimeout} minutes");
                 }
                 Thread.Sleep(interval);
-                importProcess = _remoteImportExportService.CheckImport(portalId, exportToken);
+                importProcess = _remoteImportExportService.CheckImport(portalId, importToken);
             }
             LogErrorMessages("Module import error", importProcess.ErrorMessages);
             if (Logger.IsInfoEnabled)
             {
-                Logger.Info($"Remote import finished with token: {exportToken}");
+                Logger.Info($"Remote import finished with token: {importToken}");
             }
         }
 

@@ -18,12 +18,12 @@ namespace Welsatix.StructuredContent.Visualizer.Components.Remote
     /// </summary>
     public class VisualizerRetryRemoteManager : ServiceLocator<IVisualizerRemoteManager, VisualizerRetryRemoteManager>, IVisualizerRemoteManager
     {
-        private readonly IVisualizerRemoteManager _visualizerManager;
+        private readonly IVisualizerRemoteManager _visualizerRemoteManager;
         private readonly IUserController _userController;
 
         public VisualizerRetryRemoteManager()
         {
-            _visualizerManager = ServiceLocator<IVisualizerRemoteManager, VisualizerRemoteManager>.Instance;
+            _visualizerRemoteManager = ServiceLocator<IVisualizerRemoteManager, VisualizerRemoteManager>.Instance;
             _userController = ServiceLocator<IUserController, UserController>.Instance;
         }
 
@@ -37,31 +37,31 @@ namespace Welsatix.StructuredContent.Visualizer.Components.Remote
             // Each call builds a fresh policy bound to this portal, so the 401 handler clears
             // tokens for the right portal.
             return GetRenderPolicy(portalId)
-                .Execute(() => _visualizerManager.Render(visualizerInstanceId, language, currentPageUrl, portalId));
+                .Execute(() => _visualizerRemoteManager.Render(visualizerInstanceId, language, currentPageUrl, portalId));
         }
 
         public RenderResult RenderList(string visualizerInstanceId, string language, int page, string currentPageUrl, string detailsUrl, string[] tags, string filter, bool ignoreHeader, bool ignoreFooter, int portalId)
         {
             return GetRenderPolicy(portalId)
-                .Execute(() => _visualizerManager.RenderList(visualizerInstanceId, language, page, currentPageUrl, detailsUrl, tags, filter, ignoreHeader, ignoreFooter, portalId));
+                .Execute(() => _visualizerRemoteManager.RenderList(visualizerInstanceId, language, page, currentPageUrl, detailsUrl, tags, filter, ignoreHeader, ignoreFooter, portalId));
         }
         
         public DetailRenderResult RenderDetail(string visualizerInstanceId, string language, string slug, string currentPageUrl, int portalId)
         {
             return GetRenderPolicy(portalId)
-                .Execute(() => _visualizerManager.RenderDetail(visualizerInstanceId, language, slug, currentPageUrl, portalId));
+                .Execute(() => _visualizerRemoteManager.RenderDetail(visualizerInstanceId, language, slug, currentPageUrl, portalId));
         }
 
         public RenderResult RenderRelatedContent(string visualizerInstanceId, string language, string referencedVisualizerInstanceId, string slug, string currentPageUrl, int portalId)
         {
             return GetRenderPolicy(portalId)
-                .Execute(() => _visualizerManager.RenderRelatedContent(visualizerInstanceId, language, referencedVisualizerInstanceId, slug, currentPageUrl, portalId));
+                .Execute(() => _visualizerRemoteManager.RenderRelatedContent(visualizerInstanceId, language, referencedVisualizerInstanceId, slug, currentPageUrl, portalId));
         }
 
         public DetailRenderResultBatch RenderDetailBatch(string visualizerInstanceId, string language, DateTime? modifiedSince, string currentPageUrl, int portalId)
         {
             return GetRenderPolicy(portalId)
-                .Execute(() => _visualizerManager.RenderDetailBatch(visualizerInstanceId, language, modifiedSince, currentPageUrl, portalId));
+                .Execute(() => _visualizerRemoteManager.RenderDetailBatch(visualizerInstanceId, language, modifiedSince, currentPageUrl, portalId));
         }
 
         /// <summary>
@@ -101,7 +101,7 @@ namespace Welsatix.StructuredContent.Visualizer.Components.Remote
                     HandleUnauthorizedHttpException(portalId, exception);
                 });
 
-            policy.Execute(() => _visualizerManager.DeleteVisualizerInstance(visualizerInstanceId, portalId));
+            policy.Execute(() => _visualizerRemoteManager.DeleteVisualizerInstance(visualizerInstanceId, portalId));
         }
 
         /// <summary>

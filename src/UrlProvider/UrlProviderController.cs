@@ -10,10 +10,9 @@ namespace Welsatix.StructuredContent.Visualizer.Components.UrlProvider
     public class UrlProviderController : ServiceLocator<IUrlProviderController, UrlProviderController>, IUrlProviderController
     {
         /// <summary>
-        /// The key says "List" but caches the detail-type check; ClearTabCache must use this same
-        /// key.
+        /// ClearTabCache must use this same key.
         /// </summary>
-        private const string ContainsVisualizerModuleOfListTypeKey = Constants.CachePrefix + "ContainsVisualizerModuleOfListType_{0}";
+        private const string ContainsVisualizerModuleOfDetailTypeKey = Constants.CachePrefix + "ContainsVisualizerModuleOfDetailType_{0}";
         private const string ResolveSlugKey = Constants.CachePrefix + "ResolveSlug_{0}";
 
         private readonly ISlugRedirectionRepository _slugRedirectionRepository;
@@ -34,7 +33,7 @@ namespace Welsatix.StructuredContent.Visualizer.Components.UrlProvider
         {
             return CBO.GetCachedObject<bool>(
                 new CacheItemArgs(
-                    String.Format(ContainsVisualizerModuleOfListTypeKey, tabId),
+                    String.Format(ContainsVisualizerModuleOfDetailTypeKey, tabId),
                     Constants.CacheTimeout,
                     Constants.CachePriority,
                     tabId
@@ -99,7 +98,7 @@ namespace Welsatix.StructuredContent.Visualizer.Components.UrlProvider
 
         public void ClearTabCache(int tabId)
         {
-            DataCache.ClearCache(String.Format(ContainsVisualizerModuleOfListTypeKey, tabId));
+            DataCache.ClearCache(String.Format(ContainsVisualizerModuleOfDetailTypeKey, tabId));
         }
 
         private void ClearSlugCache(string slug)
