@@ -90,7 +90,7 @@ namespace Welsatix.StructuredContent.Visualizer.Components
             {
                 // Anonymous users are skipped without recording, so no version is deleted for
                 // them.
-                if (_userController.GetCurrentUserInfo().UserID == -1)
+                if (_userController.GetCurrentUserInfo().UserID == Null.NullInteger)
                 {
                     return;
                 }
@@ -215,7 +215,7 @@ namespace Welsatix.StructuredContent.Visualizer.Components
             var publishedVersion = GetPublishedVersion(moduleId);
             // Live settings are removed when nothing is published or the deleted version was the
             // published one.
-            if (publishedVersion == -1 || version == publishedVersion)
+            if (publishedVersion == Null.NullInteger || version == publishedVersion)
             {
                 _settingsRepository.RemoveSettings(moduleId);
             }
