@@ -14,7 +14,7 @@ namespace Welsatix.StructuredContent.Visualizer.Components
         int GetPublishedVersion(int moduleId);
         void PublishVersion(int moduleId, int version);
         /// <summary>
-        /// Returns an int, which is presumably the version now in effect.
+        /// Returns the new version that holds the rolled-back settings.
         /// </summary>
         int RollBackVersion(int moduleId, int version);
         void DeleteVersion(int moduleId, int portalId, int version);
